@@ -1,6 +1,5 @@
 using BepInEx;
 using HarmonyLib;
-using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Extensions;
 using Jotunn.Managers;
@@ -55,7 +54,7 @@ namespace LockedCargo
         private void OnDestroy()
         {
             // Removes every patch made under this plugin's id, the compat ones included.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(PluginGuid);
         }
     }
 }

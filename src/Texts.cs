@@ -1,3 +1,4 @@
+using Jotunn.Entities;
 using Jotunn.Managers;
 using System.Collections.Generic;
 using System.Text;
