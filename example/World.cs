@@ -14,8 +14,8 @@ namespace LockedCargo.Example
     /// </summary>
     public sealed class World : IDisposable
     {
-        internal const long ClientUid = 1000L;
-        internal const long ServerUid = 1L;
+        public const long ClientUid = 1000L;
+        public const long ServerUid = 1L;
 
         private readonly GameObject m_game = new GameObject("Game");
         private readonly GameObject m_plugins = new GameObject("BepInEx_Manager");

@@ -1,4 +1,4 @@
-// Stand-in for the village mod's villager (VikingsVillage.VillagerAI): it stocks and deposits goods in the
+// Stand-in for the village mod's villager (VikingsVillage.VillagerAI): it deposits and stocks goods in the
 // nearest chest not in use, and finds the chest beside a kiln. Written from src/Compat's calls.
 using System;
 using System.Linq;
@@ -10,13 +10,16 @@ namespace VikingsVillage
     {
         public float m_range = 10f;
 
+        // Deposits what it carries, then stocks the chest.
         public void StockChest()
         {
             Deposit("Wood", 5);
-            Deposit("Stone", 5);
+            Put("Stone", 5);
         }
 
-        public void Deposit(string item, int amount)
+        public void Deposit(string item, int amount) => Put(item, amount);
+
+        private void Put(string item, int amount)
         {
             Container chest = Nearest(transform.position, m_range, c => !c.IsInUse());
             if (!chest) return;

@@ -25,6 +25,7 @@ namespace LockedCargo.Tests
 
         public World World { get; }
         public Ship Ship => World.Ship;
+        public string Output => m_out.ToString();
 
         // What these commands print.
         public string Run(params string[] commands)
