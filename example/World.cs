@@ -14,7 +14,7 @@ namespace LockedCargo.Example
     /// </summary>
     public sealed class World : IDisposable
     {
-        public const long ClientUid = 1000L;
+        private const long ClientUid = 1000L;
         public const long ServerUid = 1L;
 
         private readonly GameObject m_game = new GameObject("Game");
@@ -79,7 +79,6 @@ namespace LockedCargo.Example
         public Ship Ship { get; private set; }
         public Player Local => Player.m_localPlayer;
 
-        public Player PlayerNamed(string name) => m_players[name];
         public long SessionOf(string name) => m_sessions[name];
         public GameObject Part(string name) => m_parts[name];
 
