@@ -107,14 +107,12 @@ namespace LockedCargo
             List<KeyValuePair<long, string>> permitted = ShipLock.GetPermitted(ship);
             if (permitted.Count > 0)
             {
-                // Every permitted name is filtered against the owner's id, the same as the owner
-                // line.
-                long owner = ShipLock.GetOwner(ship);
+                // Every permitted name is filtered against its own player's id.
                 sb.Append('\n').Append(GamePermittedList).Append(": ");
                 for (int i = 0; i < permitted.Count; i++)
                 {
                     if (i > 0) sb.Append(", ");
-                    sb.Append(CensorShittyWords.FilterUGC(permitted[i].Value, UGCType.Text, owner));
+                    sb.Append(CensorShittyWords.FilterUGC(permitted[i].Value, UGCType.Text, permitted[i].Key));
                 }
             }
 
