@@ -10,7 +10,7 @@ namespace LockedCargo.Tests
         [Fact]
         public void AdminBypass_OnLetsAnAdminPassLocalOrRemote_OffMakesThemAPlayer()
         {
-            File.Delete(ConfigPath);
+            if (File.Exists(ConfigPath)) File.Delete(ConfigPath);
             using (Session session = new Session("as alice", "build", "as carol"))
             {
                 Assert.Contains("Unlock ship", session.Run("hover chest"));
