@@ -26,7 +26,7 @@ namespace LockedCargo
                   PrivateArea.CheckAccess(position)))
             {
                 // Reuses the vanilla "private zone" token, which the game already translates.
-                player.Message(MessageHud.MessageType.Center, "$msg_privatezone");
+                player.Message(MessageHud.MessageType.Center, Texts.GamePrivateZone);
                 return;
             }
 
@@ -35,7 +35,7 @@ namespace LockedCargo
             if (owner == 0L)
             {
                 ShipLock.RequestClaim(ship, player);
-                player.Message(MessageHud.MessageType.Center, "$lockedcargo_msg_claimed");
+                player.Message(MessageHud.MessageType.Center, Texts.MsgClaimed);
                 return;
             }
 
@@ -45,14 +45,14 @@ namespace LockedCargo
             {
                 ShipLock.RequestToggleLock(ship, player);
                 player.Message(MessageHud.MessageType.Center,
-                    wasLocked ? "$lockedcargo_msg_unlocked" : "$lockedcargo_msg_locked");
+                    wasLocked ? Texts.MsgUnlocked : Texts.MsgLocked);
                 return;
             }
 
             if (wasLocked)
             {
                 // "Only the owner" message plus the guard stone flash.
-                ShipLock.Deny(ship, position, "$lockedcargo_msg_onlyowner");
+                ShipLock.Deny(ship, position, Texts.MsgOnlyOwner);
                 return;
             }
 
@@ -61,7 +61,7 @@ namespace LockedCargo
             bool wasPermitted = ShipLock.IsPermitted(ship, playerID);
             ShipLock.RequestTogglePermitted(ship, player);
             player.Message(MessageHud.MessageType.Center,
-                wasPermitted ? "$lockedcargo_msg_removed" : "$lockedcargo_msg_added");
+                wasPermitted ? Texts.MsgRemoved : Texts.MsgAdded);
         }
     }
 }

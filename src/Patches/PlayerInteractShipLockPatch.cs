@@ -17,7 +17,7 @@ namespace LockedCargo.Patches
             if (alt && !hold && TryHandleShipToggle(__instance, go)) return false;
 
             if (!DeniedShipInteractable(go, out Ship ship)) return true;
-            if (!hold) ShipLock.Deny(ship, go.transform.position, "$piece_noaccess");
+            if (!hold) ShipLock.Deny(ship, go.transform.position, Texts.GameNoAccess);
             return false;
         }
 
@@ -92,7 +92,7 @@ namespace LockedCargo.Patches
         {
             if (fromInventoryGui || __instance != Player.m_localPlayer) return true;
             if (!Player_Interact_ShipLock.DeniedShipInteractable(hoverObject, out Ship ship)) return true;
-            ShipLock.Deny(ship, hoverObject.transform.position, "$piece_noaccess");
+            ShipLock.Deny(ship, hoverObject.transform.position, Texts.GameNoAccess);
             return false;
         }
     }
@@ -118,7 +118,7 @@ namespace LockedCargo.Patches
                 return true;
             }
 
-            ShipLock.Deny(ship, hit.point, "$msg_privatezone");
+            ShipLock.Deny(ship, hit.point, Texts.GamePrivateZone);
             __result = false;
             return false;
         }
@@ -143,7 +143,7 @@ namespace LockedCargo.Patches
                 return true;
             }
 
-            ShipLock.Deny(ship, hovering.transform.position, "$msg_privatezone");
+            ShipLock.Deny(ship, hovering.transform.position, Texts.GamePrivateZone);
             return false;
         }
 

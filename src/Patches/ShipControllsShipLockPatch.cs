@@ -24,7 +24,7 @@ namespace LockedCargo.Patches
 
             if (ShipLock.LocalDenied(ship))
             {
-                ShipLock.Deny(ship, __instance.transform.position, "$piece_noaccess");
+                ShipLock.Deny(ship, __instance.transform.position, Texts.GameNoAccess);
                 __result = false;
                 return false;
             }
@@ -44,7 +44,7 @@ namespace LockedCargo.Patches
 
             // A denied player already at the helm is released from it.
             player.StopDoodadControl();
-            ShipLock.Deny(ship, __instance.transform.position, "$piece_noaccess");
+            ShipLock.Deny(ship, __instance.transform.position, Texts.GameNoAccess);
             return false;
         }
     }
