@@ -1,11 +1,6 @@
 using BepInEx;
 using HarmonyLib;
-using Jotunn.Entities;
-using Jotunn.Extensions;
-using Jotunn.Managers;
 using Jotunn.Utils;
-using LockedCargo.Patches;
-using UnityEngine;
 
 namespace LockedCargo
 {
