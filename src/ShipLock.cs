@@ -167,7 +167,7 @@ namespace LockedCargo
             return ship && IsLocked(ship) && !LocalHasAccess(ship);
         }
 
-        // Off and nobody bypasses the lock on account of being an admin.
+        // When the setting is off, nobody bypasses the lock on account of being an admin.
         internal static bool AdminBypassEnabled => Settings.AdminBypass == null || Settings.AdminBypass.Value;
 
         internal static bool LocalAdminBypass()
@@ -380,7 +380,7 @@ namespace LockedCargo
         {
             if (!OwnerSide(ship, out ZDO zdo)) return;
             // The list is frozen while locked, so nobody can add themselves to a locked ship.
-            if (zdo.GetBool(KeyLocked)) return; // the list does not change while locked
+            if (zdo.GetBool(KeyLocked)) return;
             if (!SenderIsPlayer(sender, playerID)) return;
 
             long owner = GetOwner(ship);
